@@ -480,7 +480,7 @@ namespace RFID_Reader_Demo
         }
 
         /// <summary>Heuristic only — the port field is for COM1/COM3/USB0… or an IP/hostname.</summary>
-        private static bool IsSerialAddress(string address)
+        internal static bool IsSerialAddress(string address)
         {
             // Only the prefix is checked, so "COM3" and "usb0" count as serial and anything else
             // is treated as a network address.
