@@ -55,11 +55,11 @@ namespace RFID_Reader_Demo.Tests
 
                 Assert.Equal("Single read done — 2 tag(s).", d.Status);
                 Assert.Equal(6, d.Rows.Count);
-                Assert.Equal(new[] { "2", "-51", "E28068940000501122330004", "—", "—" }, d.Cells(0));
-                Assert.Equal(new[] { "2", "-70", "E28068940000501122330005", "E2806894200050112233A005", "—" }, d.Cells(3));
-                Assert.Equal(new[] { "2", "-51", "E28068940000501122330004", "E2806894200050112233A004", "CAFE0000BEEF0000" },
+                Assert.Equal(new[] { "2", "-51", "300000000000000000000004", "—", "—" }, d.Cells(0));
+                Assert.Equal(new[] { "2", "-70", "300000000000000000000005", "E2000000000000000000A005", "—" }, d.Cells(3));
+                Assert.Equal(new[] { "2", "-51", "300000000000000000000004", "E2000000000000000000A004", "CAFE0000BEEF0000" },
                     d.Cells(4));
-                Assert.Contains("[Ant2 -70dBm] EPC=E28068940000501122330005  TID=E2806894200050112233A005  USER=0000000000000000", d.Log);
+                Assert.Contains("[Ant2 -70dBm] EPC=300000000000000000000005  TID=E2000000000000000000A005  USER=0000000000000000", d.Log);
             });
         }
 
