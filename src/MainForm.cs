@@ -125,8 +125,12 @@ namespace RFID_Reader_Demo
             }
             finally
             {
-                // Turned off in finally so a failed single read still silences the buzzer.
-                if (chkIndicators.Checked) reader.SetReadIndicators(false);
+                // Turned off in finally so a failed single read still silences the buzzer. A dropped
+                // link fails here as well; that failure was shown above and must not escape the click.
+                if (chkIndicators.Checked)
+                {
+                    try { reader.SetReadIndicators(false); } catch { }
+                }
             }
         }
 
@@ -199,8 +203,12 @@ namespace RFID_Reader_Demo
             finally
             {
                 // Runs on every exit path, including an aborted loop, so the buzzer is not left
-                // sounding after an error.
-                if (indicators) reader.SetReadIndicators(false);
+                // sounding after an error. A dropped link fails here as well, and must not skip
+                // SyncButtons.
+                if (indicators)
+                {
+                    try { reader.SetReadIndicators(false); } catch { }
+                }
                 SyncButtons();
             }
         }
@@ -214,8 +222,12 @@ namespace RFID_Reader_Demo
             readTask = null;
             if (cts != null) { cts.Dispose(); cts = null; }
             // Drives the outputs low again from the UI side, which covers a loop that did not
-            // reach its finally within the wait above.
-            if (reader.IsConnected) reader.SetReadIndicators(false);
+            // reach its finally within the wait above. A dropped link fails here, and must not keep
+            // Stop, Disconnect or closing the window from finishing.
+            if (reader.IsConnected)
+            {
+                try { reader.SetReadIndicators(false); } catch { }
+            }
             SyncButtons();
         }
 

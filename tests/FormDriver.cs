@@ -142,6 +142,15 @@ namespace RFID_Reader_Demo.Tests
             WaitFor(() => StandInOutput.Contains(text), "the stand-in to print: " + text);
         }
 
+        /// <summary>
+        /// Takes the stand-in's tags.txt away, so that it drops the live connection in the middle of
+        /// the next inventory, as a pulled cable would.
+        /// </summary>
+        public void DropReaderAtNextInventory()
+        {
+            File.Delete(Path.Combine(folder, "tags.txt"));
+        }
+
         public void Pump(int ms)
         {
             var until = DateTime.UtcNow.AddMilliseconds(ms);

@@ -64,6 +64,24 @@ namespace RFID_Reader_Demo.Tests
         }
 
         [Fact]
+        public void A_dropped_link_fails_the_single_read_with_a_dialog_and_Disconnect_still_closes()
+        {
+            FormDriver.Run(d =>
+            {
+                d.Click("btnConnect");
+                d.DropReaderAtNextInventory();
+                Assert.True(d.Get<CheckBox>("chkIndicators").Checked);
+                d.Click("btnReadOnce");
+                Assert.Equal(new[] { "Read failed" }, d.Dialogs);
+                Assert.Equal("Read failed: The reader closed the connection.", d.Status);
+
+                d.Click("btnDisconnect");
+                Assert.Equal("Disconnected.", d.Status);
+                Assert.False(d.IsConnected);
+            });
+        }
+
+        [Fact]
         public void Start_then_Stop_reads_each_tag_once_with_the_indicators_high()
         {
             FormDriver.Run(d =>
